@@ -4,8 +4,6 @@ using System.Web.Services;
 using System.Web.Services.Protocols;
 
 using wsCaixa;
-using wsCaixa.Cupom;
-using wsCaixa.Venda;
 
 namespace wsCaixa
 {

@@ -1,6 +1,4 @@
-using Brisania.Helper;
 using Funcoes;
-using Sistema.Funcoes.Criptografia;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

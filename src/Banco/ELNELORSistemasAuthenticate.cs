@@ -1,6 +1,4 @@
-using Brisania.Helper;
 using Funcoes;
-using Sistema.Funcoes.Criptografia;
 using System.Data.SqlClient;
 using System.IO;
 using System.Net;

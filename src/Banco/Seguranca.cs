@@ -74,7 +74,7 @@ namespace wsCaixa.Banco
                         {
                             AcessoBrisania.GravaLogAcessoUsuario(stLogin, stEmpresa, identificacao.Id, "SUCESSO", stIpMaquina, finalResult.Liberacao.TokenAcesso);
                         }
-                        else if (finalResult.Processo == LoginProcesso.Bloqueado && !finalResult.NonBlocking)
+                        else if (finalResult.Processo == LoginProcesso.Mensagem && !finalResult.NonBlocking)
                         {
                             AcessoBrisania.GravaLogAcessoUsuario(stLogin, stEmpresa, identificacao.Id, "BLOQUEADO", stIpMaquina, null);
                         }

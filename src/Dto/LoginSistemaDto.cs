@@ -67,7 +67,7 @@ namespace wsCaixa.Dto
 
         /// <summary>
         /// Only Concluido fills Liberacao; the connection string is encrypted with
-        /// Criptografia.EncriptarWeb before it is returned.
+        /// CriptografiaBrisaniaWeb.Encriptar before it is returned.
         /// </summary>
         public static LoginSistema Concluido(string stConexao, string stCorSistema, string stTokenAcesso, long userId, string stLogin)
         {
@@ -76,7 +76,7 @@ namespace wsCaixa.Dto
                 Processo = LoginProcesso.Concluido,
                 Liberacao = new LoginSucedido()
                 {
-                    Conexao = Criptografia.EncriptarWeb(stConexao),
+                    Conexao = CriptografiaBrisaniaWeb.Encriptar(stConexao),
                     UserId = userId,
                     Login = stLogin,
                     CorSistema = stCorSistema,

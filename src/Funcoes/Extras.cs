@@ -11,8 +11,6 @@ using System.Web.Security;
 using System.Xml.Serialization;
 
 using wsCaixa;
-using Zen.Barcode;
-using QRCoder;
 
 //
 // Método: Extras
@@ -242,7 +240,7 @@ namespace Funcoes
         public static string EncriptarToken(string token, string conexao)
         {
             // The encrypted text is the token and the connection joined by a hyphen.
-            return Criptografia.EncriptarWeb(string.Format("{0}-{1}", token, conexao));
+            return CriptografiaBrisaniaWeb.Encriptar(string.Format("{0}-{1}", token, conexao));
         }
 
         // Método: IsLocalRequest
