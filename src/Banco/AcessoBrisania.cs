@@ -182,6 +182,16 @@ namespace wsCaixa.Banco
 
         public static void GravaLogAcessoUsuario(string login, string empresa, long bancoId, string resultadoAutenticacao, string ipMaquina, string tokenAcesso)
         {
+            using (SqlConnection con = fnBanco.OpenConnection(LogSistema_DTO.ST_BANCO_PAINEL))
+            using (SqlCommand cmd = fnBanco.CreateCommand(con, null,
+                @"INSERT INTO [LogProjetos].[tbLogAcessos] (IdentificacaoEmpresa, Login, ResultadoAutenticacao, Database_Id, IpMaquina, TokenAcesso, DataHora)
+                  VALUES (@IdentificacaoEmpresa, @Login, @ResultadoAutenticacao, @Database_Id, @IpMaquina, @TokenAcesso, getdate())",
+                new object[] { "@IdentificacaoEmpresa", empresa }, new object[] { "@Login", login },
+                new object[] { "@ResultadoAutenticacao", resultadoAutenticacao }, new object[] { "@Database_Id", bancoId },
+                new object[] { "@IpMaquina", ipMaquina }, new object[] { "@TokenAcesso", tokenAcesso }))
+            {
+                cmd.ExecuteNonQuery();
+            }
         }
 
         public static void GravaLogoutUsuario(string login, string empresa)
@@ -404,7 +414,11 @@ namespace wsCaixa.Banco
 
         public bool ValidaTokenAcesso(string identificacaoEmpresa, string login, string tokenAcesso)
         {
-            return true;
+            return fnBanco.ExecuteIn(LogSistema_DTO.ST_BANCO_PAINEL,
+                @"SELECT count(*) FROM [LogProjetos].[tbLogAcessos] l
+                  WHERE l.[IdentificacaoEmpresa] = @IdentificacaoEmpresa AND l.[Login] = @Login AND l.[TokenAcesso] = @TokenAcesso AND l.[ResultadoAutenticacao] = 'SUCESSO'",
+                new object[] { new object[] { "@IdentificacaoEmpresa", identificacaoEmpresa }, new object[] { "@Login", login }, new object[] { "@TokenAcesso", tokenAcesso } },
+                reader => reader.Read() && Convert.ToInt32(reader[0]) > 0);
         }
         #endregion
 

@@ -1,4 +1,5 @@
 using Funcoes;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Net;
@@ -51,7 +52,7 @@ namespace wsCaixa.Banco
         {
             try
             {
-                var httpWebRequest = (HttpWebRequest)WebRequest.Create("http://203.0.113.28:9090/Authenticate");
+                var httpWebRequest = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["ELNELORAuthenticateUrl"]);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json";
                 httpWebRequest.Timeout = 10000;

@@ -7,7 +7,7 @@ namespace wsCaixa.Banco
 {
     public class IntegracaoTimSmartId
     {
-        public static string URL_API = "https://api-qa.example";
+        public static string URL_API = System.Configuration.ConfigurationManager.AppSettings["TimSmartIdApiUrl"];
         private static string AppId => System.Configuration.ConfigurationManager.AppSettings["AppLordeRia-User"];
         private static string AppSecret => System.Configuration.ConfigurationManager.AppSettings["AppLordeRia-Senha"];
 
@@ -48,7 +48,7 @@ namespace wsCaixa.Banco
                         var error = Newtonsoft.Json.JsonConvert.DeserializeObject<DefaultResponse>(ex.Message);
 
                         if (error != null && error.message != null)
-                            throw new Exception(error.message);
+                            throw new ArgumentException(error.message);
 
                         throw new ArgumentException("Não foi possível realizar a leitura do retorno entre o sistema e a TIM");
                     }

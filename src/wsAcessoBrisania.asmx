@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="wsAcessoBrisania.asmx.cs" Class="wsCaixa.wsAcessoBrisania" %>
