@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using System.Web;
-using wsCaixa.Database;
 using wsCaixa.Dto;
 using wsCaixa.Integracoes.AssurantSeguros;
 

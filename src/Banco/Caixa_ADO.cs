@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using wsCaixa.bancoDados;
 using wsCaixa.Integracoes;
 using wsCaixa.Dto;
-using static wsCaixa.Integracoes.GeneraliSIS;
+using static wsCaixa.Banco.GeneraliSIS;
 using Functions.Code;
 using System.Linq;
 
@@ -1145,7 +1144,7 @@ namespace wsCaixa.Banco
                             var row = dtItensRecebimento.Rows[i];
                             row["indice"] = i;
                             if (temPixOrder && !String.IsNullOrWhiteSpace(row["pixOrder"].ToString()))
-                                row["pixOrder"] = Criptografia.Decriptar(row["pixOrder"].ToString());
+                                row["pixOrder"] = CriptografiaBrisaniaWeb.Decriptar(row["pixOrder"].ToString());
                             dtItensRecebimento.AcceptChanges();
                         }
                         jsonFormasPagamento = Newtonsoft.Json.JsonConvert.SerializeObject(dtItensRecebimento);

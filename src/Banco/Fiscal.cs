@@ -13,13 +13,10 @@ using Microsoft.Reporting.WebForms;
 using Newtonsoft.Json;
 using System.Text;
 using System.Net.Http;
-using static wsCaixa.PitziDao2;
 using System.Net.Http.Headers;
 using System.Web.Services;
-using wsCaixa.Functions.Code;
+using Functions.Code;
 using wsCaixa.Dto;
-using wsCaixa.Integracoes.ELNELORPix;
-using wsCaixa.Integracoes.Generali;
 
 namespace wsCaixa.Banco
 {
@@ -687,7 +684,7 @@ namespace wsCaixa.Banco
                             var idVoucher = pitzi.VerificaPedidoVoucherPitzi(Conn, Tran, idPedido);
                             if (idVoucher.Length > 0)
                             {
-                                var voucher = new wsCaixa.VoucherPitzi();
+                                var voucher = new wsCaixa.Banco.VoucherPitzi();
                                 voucher.CancelaUsoVoucher(Conn, Tran, idPedido, idFilial, idVoucher);
                             }
                             Caixa_ADO opCaixa = new Caixa_ADO();

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Data;
 using System.Net;
-using OnlineFunctions;
 using System.IO;
 using System.Security.Policy;
 

@@ -1,5 +1,3 @@
-using Conexao;
-using Data;
 using Funcoes;
 using System;
 using System.Data.SqlClient;

@@ -458,7 +458,7 @@ namespace wsCaixa.Banco
         /// Sends one order in its own transaction. Errors are rolled back and not reported to the
         /// caller, and the boolean result is dropped.
         /// </summary>
-        public void EnviaDadosTim(string stNomeBase, long idPedido, bool blCancelamento, bool blDevolucao, bool blSomenteItensSemTFP, bool blSomenteAparelhos = false)
+        public void EnviaDadosTim(string stNomeBase, long idPedido, bool blCancelamento = false, bool blDevolucao = false, bool blSomenteItensSemTFP = false, bool blSomenteAparelhos = false)
         {
             using (SqlConnection Conn = new SqlConnection(Functions.Code.Conexao.ConnectionString(stNomeBase)))
             {
@@ -489,7 +489,7 @@ namespace wsCaixa.Banco
         /// Sends one order as a sale or cancellation inside the caller's transaction; the base name
         /// is read from the connection and the result is dropped.
         /// </summary>
-        public void EnviaDadosTim(SqlConnection Conn, SqlTransaction Tran, long idPedido, bool blCancelamento, bool blDevolucao)
+        public void EnviaDadosTim(SqlConnection Conn, SqlTransaction Tran, long idPedido, bool blCancelamento, bool blDevolucao = false)
         {
             EnviaDadosTimCentralizado(Conn, Tran, null, idPedido, blCancelamento, blDevolucao, false, false);
         }

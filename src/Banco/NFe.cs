@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using wsCaixa.Functions.Doc;
-using wsCaixa.Old_App_Code.Financas;
 
 namespace wsCaixa.Banco
 {

@@ -1,5 +1,3 @@
-using Database.Repositories;
-using Fiscais.Repositories.EDoc;
 using Functions.Code;
 using Newtonsoft.Json;
 using System;
@@ -408,7 +406,7 @@ namespace wsCaixa.Banco
                     var caixa_ado = new Caixa_ADO();
                     // The cancellation runs first and its message is checked only after the
                     // carrier update. A failed cancel still sends "CANCELADO" and flags the row.
-                    string strMsg = caixa_ado.CancelaRecebimentoVenda(stBanco, idPedidoVenda, userIdAdmin, idFilial, "TIM");
+                    string strMsg = caixa_ado.CancelaRecebimentoVenda(stBanco, idPedidoVenda, userIdAdmin, idFilial, "TIM", null);
                     try
                     {
                         var integracaoTim = new IntegracaoApiLordeRia();

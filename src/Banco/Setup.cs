@@ -3,7 +3,6 @@ using System.Linq;
 using System.Data.SqlClient;
 using System.Data;
 using System.Data.OleDb;
-using System.Windows;
 using wsCaixa;
 using Functions.Code;
 
