@@ -11,7 +11,7 @@ for pid in "$RUN"/*.pid; do
   [ -f "$pid" ] && { kill -- -"$(cat "$pid")" 2>/dev/null || true; rm -f "$pid"; }
 done
 [ -f "$RUN/nginx.run.pid" ] && { kill "$(cat "$RUN/nginx.run.pid")" 2>/dev/null || true; sleep 1; }
-rm -rf "$RUN"; mkdir -p "$RUN/mail"
+rm -rf "$RUN"; mkdir -p "$RUN"
 
 # start NAME COMMAND...: runs the command in the background, its output in $RUN/NAME.log
 start() { local name=$1; shift; setsid "$@" >"$RUN/$name.log" 2>&1 & echo $! >"$RUN/$name.pid"; }
