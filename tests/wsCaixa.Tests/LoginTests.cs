@@ -70,6 +70,37 @@ public class ValidaAcessoBrisaNiaIPMaquinaTests
         Assert.Equal(1L, Banco.Scalar("PAINEL_ELNELOR", "select count(*) from logprojetos.tblogacessos where login = 'carlos' and resultadoautenticacao = 'BLOQUEADO' and database_id = 2"));
     }
 
+    [Theory]
+    [InlineData("TrocaSenha", "joao", "senha123", "DEMO", "localhost", "Etapa de login inválida!")]
+    [InlineData("Senha", "elnelor", "x", "DEMO", "localhost", "Este usuário está impedido de acessar o sistema, utilize o seu usuário do Portal de Scripts da ELNELOR!")]
+    [InlineData("Senha", "joao", "senha123", "NENHUMA", "localhost", "Não foi possível validar seu usuário. Verifique o nome da empresa, login e senha!")]
+    [InlineData("Senha", "joao", "senha123", "INATIVA", "localhost", "Este sistema está bloqueado e não pode ser acessado!")]
+    [InlineData("Senha", "joao", "senha123", "FORADOAR", "localhost", "No momento sua empresa não está acessível. Tente novamente mais tarde ou entre em contato com o suporte técnico")]
+    [InlineData("Senha", "pedro", "senha789", "DEMO", "localhost", "Este usuário está bloqueado no sistema!")]
+    [InlineData("Senha", "desligado", "portal000", "DEMO", "localhost", "Não foi possível validar seu usuário. Verifique o nome da empresa, login e senha!")]
+    public void RefusalsGiveTheirMessage(string etapa, string login, string senha, string empresa, string dominio, string mensagem)
+    {
+        var result = Logar(etapa, login, senha, empresa, dominio);
+        Assert.Equal("Mensagem", result.Value("Processo"));
+        Assert.Equal(mensagem, result.Value("Mensagem"));
+    }
+
+    [Fact]
+    public void WrongDomainIsNotLogged()
+    {
+        var result = Logar("Senha", "semlog", "x", "TIMLOJA", "outra.brisania.local");
+        Assert.Equal("Você não pode acessar o sistema através deste link!", result.Value("Mensagem"));
+        Assert.Equal(0L, Banco.Scalar("PAINEL_ELNELOR", "select count(*) from logprojetos.tblogacessos where login = 'semlog'"));
+    }
+
+    [Fact]
+    public void TimUserWithoutPasswordIsAskedForIt()
+    {
+        var result = Logar("Senha", "carlos", "", "TIMLOJA", "localhost");
+        Assert.Equal("Etapa", result.Value("Processo"));
+        Assert.Null(result.Value("Etapa")); // Senha, the default step, is left out of the answer
+    }
+
     [Fact]
     public void PasswordToChangeRedirects()
     {

@@ -2,11 +2,14 @@
 -- loaded after src/App_Data/Sql/PAINEL_ELNELOR.sql.
 set identity_insert [dbo].[tbServidores] on
 insert into [dbo].[tbServidores] (tbServidores_Id, tbServidores_Server, tbServidores_User, tbServidores_Pass) values (1, '127.0.0.1,14330', 'web_brisania', 'standin')
+-- a server that nothing answers on, for a company whose database can't be reached
+insert into [dbo].[tbServidores] (tbServidores_Id, tbServidores_Server, tbServidores_User, tbServidores_Pass) values (2, '127.0.0.1,14339', 'web_brisania', 'standin')
 set identity_insert [dbo].[tbServidores] off
 
 set identity_insert [dbo].[tbDataBases] on
 insert into [dbo].[tbDataBases] (Id, DatabaseName, tbServidores_Id, Ativo) values (1, 'EMPRESA_DEMO', 1, 1)
 insert into [dbo].[tbDataBases] (Id, DatabaseName, tbServidores_Id, Ativo) values (2, 'EMPRESA_TIM', 1, 1)
+insert into [dbo].[tbDataBases] (Id, DatabaseName, tbServidores_Id, Ativo) values (3, 'EMPRESA_FORA', 2, 1)
 set identity_insert [dbo].[tbDataBases] off
 
 set identity_insert [dbo].[tbclientes] on
@@ -14,6 +17,7 @@ insert into [dbo].[tbclientes] (Id, Identificacao, Status, URL, tbDataBases_Id) 
 insert into [dbo].[tbclientes] (Id, Identificacao, Status, URL, tbDataBases_Id) values (2, 'TIMLOJA', 'ATIVO', 'https://timloja.brisania.local', 2)
 insert into [dbo].[tbclientes] (Id, Identificacao, Status, URL, tbDataBases_Id) values (3, 'INATIVA', 'INATIVO', 'http://inativa.brisania.local', 1)
 insert into [dbo].[tbclientes] (Id, Identificacao, Status, URL, tbDataBases_Id) values (4, 'PENDENTE', 'PENDENCIA FINANCEIRA', 'http://pendente.brisania.local', 1)
+insert into [dbo].[tbclientes] (Id, Identificacao, Status, URL, tbDataBases_Id) values (5, 'FORADOAR', 'ATIVO', 'http://foradoar.brisania.local', 3)
 set identity_insert [dbo].[tbclientes] off
 
 set identity_insert [dbo].[tbProjetosParametros] on
