@@ -120,7 +120,7 @@ namespace wsCaixa.Banco
             AgregueAPI agregueAPI = new AgregueAPI();
             AgregueAPI.VendaAgregue vendaConsulta = agregueAPI.ConsultaVendaAgregue(authorization, dtConfigGarantias.Rows[0]["url"].ToString(), dtConsultaVenda.Rows[0]["numeroPedido"].ToString(), dtConsultaVenda.Rows[0]["cnpj_filial"].ToString());
 
-            if (vendaConsulta != null)
+            if (vendaConsulta != null && vendaConsulta.status_apolice != null)
             {
                 if (vendaConsulta.status_apolice.ToUpper().Equals("APOLICE PENDENTE"))
                 {
