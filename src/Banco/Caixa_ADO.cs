@@ -204,7 +204,7 @@ namespace wsCaixa.Banco
                                                                                 and tbCaixaFechamento.tbCaixaFechamento_Fechado=0
                                                                     where tbCaixaMovimento.tbCaixaMovimento_Estornado = 0 and
                                                                     tbcaixaformas.tbCaixaFormas_Dinheiro = 1
-                                                                    group by tbCaixaFormas.tbCaixaFormas_Descricao
+                                                                    group by tbcaixaformas.tbCaixaFormas_Dinheiro
 
                                                                     set @dinheiro = isnull(@dinheiro, 0)
 
@@ -584,6 +584,15 @@ namespace wsCaixa.Banco
 
             PedidoVenda_ADO V = new PedidoVenda_ADO();
 
+            // Orders with any warranty row are refused here and must go through the
+            // exchange/return module.
+            DataTable dtGarantia = fnBanco.execute($"select top 1 *\r\n                                                                            from tbPedidoVendaGarantia with (nolock)\r\n                                                                            where tbPedidoVenda_Id = {idPedido}", stBanco);
+
+            if (dtGarantia != null && dtGarantia.Rows.Count > 0)
+            {
+                return $"Não foi possível cancelar a venda. Para cancelar pedido com garantia acesse o módulo Loja > Troca e Devolução";
+            }
+
             var pedidoGeneralli = V.PedidoVendaGarantiaGenerali(stBanco, idPedido);
 
             if (pedidoGeneralli != null && pedidoGeneralli.Rows.Count > 0 && pedidoGeneralli.Rows[0]["tbPedidoVendaGarantia_Contrato"].ToString() != "")
@@ -643,16 +652,7 @@ namespace wsCaixa.Banco
             #region Consulta dados do pedido de venda selecionado
             DataTable dtPedido1 = V.ConsultaPedidoCabec(stBanco, idPedido);
 
-            // Orders with any warranty row are refused here and must go through the
-            // exchange/return module.
-            DataTable dtGarantia = fnBanco.execute($"select top 1 *\r\n                                                                            from tbPedidoVendaGarantia with (nolock)\r\n                                                                            where tbPedidoVenda_Id = {idPedido}", stBanco);
-
-            if (dtGarantia != null && dtGarantia.Rows.Count > 0)
-            {
-                return $"Não foi possível cancelar a venda. Para cancelar pedido com garantia acesse o módulo Loja > Troca e Devolução";
-            }
-
-            if (DateTime.Parse(dtPedido1.Rows[0]["tbPedidoVenda_DTPedido"].ToString()) == DateTime.Now && int.Parse(dtPedido1.Rows[0]["tbPedidoVenda_IDPedidoDevolucao"].ToString()) != 0)
+            if (DateTime.Parse(dtPedido1.Rows[0]["tbPedidoVenda_DTPedido"].ToString()).Date == DateTime.Now.Date && int.Parse(dtPedido1.Rows[0]["tbPedidoVenda_IDPedidoDevolucao"].ToString()) != 0)
             {
                 return "Não é permitido o cancelamento de NF para vendas que foram Devolvidas ou Trocadas.";
             }
@@ -927,6 +927,7 @@ namespace wsCaixa.Banco
                         foreach (var movimentoPix in dtMovimentoPix.Rows.Cast<DataRow>())
                         {
                             var orderId = movimentoPix.Field<string>("tbCaixaMovimento_IntegradorOrder");
+                            estornado = false;
                             var tentativas = 0;
                             Exception ultimaExcessao = null;
                             while (tentativas++ < 3)
@@ -995,7 +996,8 @@ namespace wsCaixa.Banco
                 }
                 catch (Exception ex)
                 {
-                    trans.Rollback();
+                    if (trans.Connection != null)
+                        trans.Rollback();
 
                     if (conn.State == ConnectionState.Open)
                     {
@@ -1081,7 +1083,8 @@ namespace wsCaixa.Banco
                     catch (Exception ex)
                     {
                         stRetorno = ex.Message;
-                        trans.Rollback();
+                        if (trans.Connection != null)
+                            trans.Rollback();
                     }
                     finally
                     {
@@ -1283,7 +1286,8 @@ namespace wsCaixa.Banco
                 }
                 catch (Exception ex)
                 {
-                    Tran.Rollback();
+                    if (Tran.Connection != null)
+                        Tran.Rollback();
                     atvoProcGravaRecebimentoVenda = "Generic Exception - Caixa.RecebimentoVenda: " + ex.Message;
                 }
 
@@ -1520,7 +1524,7 @@ namespace wsCaixa.Banco
                                                             Insert into tbCupomFiscal (tbPedidoVenda_id,tbCupomFiscal_DTEmissao,tbCupomFiscal_Desconto,tbCupomFiscal_CPF,tbFiliais_id,tbSetupECF_id, tbCupomFiscal_NumeroCupom, tbCupomFiscal_NFPaulista)
                                                             values(@IDPedido,@dtCupom,0,@CPF_ECF,@IdFilial,@tbSetupECF_ID, @numeroCupom, @tbCupomFiscal_NFPaulista)
 
-                                                            SELECT @idCupom = IDENT_CURRENT('tbCupomFiscal')
+                                                            SELECT @idCupom = SCOPE_IDENTITY()
 
                                                             Insert into tbCupomFiscalCaixa with (rowlock)
                                                             Select @idCupom,       
@@ -1764,14 +1768,16 @@ namespace wsCaixa.Banco
                     }
                     catch (Exception ex)
                     {
-                        Tran.Rollback();
+                        if (Tran.Connection != null)
+                            Tran.Rollback();
                         atvoProcGravaRecebimentoVenda = "Envio SMS Exception - Caixa.RecebimentoVenda: " + ex.Message;
                     }
                     #endregion
                 }
                 catch (Exception ex)
                 {
-                    Tran.Rollback();
+                    if (Tran.Connection != null)
+                        Tran.Rollback();
                     atvoProcGravaRecebimentoVenda = "Generic Exception - Caixa.RecebimentoVenda: " + ex.Message;
                 }
 
@@ -1835,8 +1841,8 @@ namespace wsCaixa.Banco
                 cmd.Parameters["@Msg"].Direction = ParameterDirection.Output;
                 cmd.ExecuteNonQuery();
 
-                if (cmd.Parameters["@Erro"].Value.Equals("00"))
-                    return cmd.Parameters["@Msg"].Value.ToString();
+                if (!cmd.Parameters["@Erro"].Value.Equals("00"))
+                    throw new ArgumentException(cmd.Parameters["@Msg"].Value.ToString());
                 else
                     return string.Empty;
             }
@@ -1925,7 +1931,7 @@ namespace wsCaixa.Banco
                     cmdGravaCartao.Transaction = Tran;
                     cmdGravaCartao.CommandType = CommandType.Text;
                     cmdGravaCartao.CommandText = @"Insert into tbCartoes(tbCartoes_descricao, tbcartoes_codigo) select 'TEF - '+@Rede+'|'+@Bandeira, @Rede+'|'+@Bandeira
-                                                set @idCartao = IDENT_CURRENT('tbCartoes')";
+                                                set @idCartao = SCOPE_IDENTITY()";
                     cmdGravaCartao.Parameters.Add(new SqlParameter("@Rede", stRede));
                     cmdGravaCartao.Parameters.Add(new SqlParameter("@Bandeira", stBandeira));
                     cmdGravaCartao.Parameters.Add(new SqlParameter("@idCartao", SqlDbType.BigInt));
