@@ -301,6 +301,7 @@ namespace wsCaixa.Banco
                     }
                     catch (WebException ex)
                     {
+                        if (ex.Response == null) { stMensagem = ex.Message; return false; }
                         var sr = new StreamReader((ex.Response as HttpWebResponse).GetResponseStream());
                         stMensagem = sr.ReadToEnd();
                         // The service reports an empty day with this exact body. Matching it ends
@@ -385,6 +386,7 @@ namespace wsCaixa.Banco
             }
             catch (WebException ex)
             {
+                if (ex.Response == null) { stMensagem = ex.Message; return false; }
                 var sr = new StreamReader((ex.Response as HttpWebResponse).GetResponseStream());
                 stMensagem = sr.ReadToEnd();
                 // Unlike the daily loop, any error here fails the whole method, including "no
@@ -717,6 +719,7 @@ namespace wsCaixa.Banco
                 }
                 catch (WebException ex)
                 {
+                    if (ex.Response == null) { stMensagem = ex.Message; return false; }
                     var sr = new StreamReader((ex.Response as HttpWebResponse).GetResponseStream());
                     stMensagem = sr.ReadToEnd();
                     // Here "no data" for the period ends the whole method with true. The overdue
@@ -791,6 +794,7 @@ namespace wsCaixa.Banco
                 }
                 catch (WebException ex)
                 {
+                    if (ex.Response == null) { stMensagem = ex.Message; return false; }
                     var sr = new StreamReader((ex.Response as HttpWebResponse).GetResponseStream());
                     string stMens = sr.ReadToEnd();                    
                     continue;
@@ -1075,7 +1079,7 @@ namespace wsCaixa.Banco
                                                 select @valorParcela = null, @parcela = null, @idMovimento = null    
                                                 declare D cursor for
                                                     select tbCartoesConcil_valorLiquidoContraPartida, tbCartoesConcil_numeroDaParcela,
-                                                    substring(tbCartoesConcil_key, charindex('-', tbCartoesConcil_key, 0) + 1, charindex('-', tbCartoesConcil_key, charindex('-', tbCartoesConcil_key, 0)) - 1)
+                                                    substring(tbCartoesConcil_key, charindex('-', tbCartoesConcil_key, 0) + 1, charindex('-', tbCartoesConcil_key, charindex('-', tbCartoesConcil_key, 0) + 1) - charindex('-', tbCartoesConcil_key, 0) - 1)
                                                     from integracoes.tbCartoesConcil where tbCartoesConcil_key is not null and tbCartoesConcil_dataRecebimento = @data
                                                     and tbCartoesConcil_conta = @Conta and tbCartoesConcil_agencia = @Agencia and tbCartoesConcil_banco = @Banco
 	                                            open D
@@ -1083,7 +1087,7 @@ namespace wsCaixa.Banco
                                                 While (@@Fetch_Status = 0)
                                                 Begin    
     	                                            update tbcaixaccredito set tbCaixaCCredito_recebido = @data, tbFINDepositos_id = @idDeposito
-                                                    where tbCaixaMovimento_id = @idMovimento and tbCaixaCCredito_parcela = @parcela
+                                                    where tbCaixaMovimento_id = @idMovimento and tbCaixaCCredito_parcela = @parcela and tbFINDepositos_id is null
                                                     fetch next from D into @valorParcela, @parcela, @idMovimento
 	                                            End
                                                 Close D
@@ -1148,6 +1152,7 @@ namespace wsCaixa.Banco
             {
                 // A service error returns false and leaves stMensagem empty. Only non-web
                 // exceptions set it.
+                if (ex.Response == null) return false;
                 var sr = new StreamReader((ex.Response as HttpWebResponse).GetResponseStream());
                 string stMens = sr.ReadToEnd();
                 return false;
