@@ -47,8 +47,8 @@ namespace wsCaixa.Banco
 
         /// <summary>
         /// Properties are read by name through propertyAcessor. A DBNull value leaves the property
-        /// at its default. Every other value goes through Convert.ChangeType to the property's
-        /// type.
+        /// at its default. Every other value is converted to the property's type (or its
+        /// underlying type when nullable); enums are built from their underlying value.
         /// </summary>
         public static E CreateInstance<E>(Func<string, object> propertyAcessor, IEnumerable<PropertyInfo> properties)
         {
@@ -58,7 +58,8 @@ namespace wsCaixa.Banco
                 var value = propertyAcessor(field.Name);
                 if (value != DBNull.Value)
                 {
-                    field.SetValue(instance, Convert.ChangeType(value, field.PropertyType));
+                    var type = Nullable.GetUnderlyingType(field.PropertyType) ?? field.PropertyType;
+                    field.SetValue(instance, type.IsEnum ? Enum.ToObject(type, value) : Convert.ChangeType(value, type));
                 }
             }
             return instance;
