@@ -94,6 +94,16 @@ namespace wsCaixa.Banco
             return response;
         }
 
+        /// <summary>
+        /// Reads the whole reply of Response_PageMethod and releases the response.
+        /// </summary>
+        private string LeResposta(string Url, string TipoMetodo, string Parametros)
+        {
+            using (HttpWebResponse response = Response_PageMethod(Url, TipoMetodo, Parametros))
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                return reader.ReadToEnd();
+        }
+
         public string ConsultaChave(string stChave, string stCampos)
         {
             string result = string.Empty;
@@ -104,7 +114,7 @@ namespace wsCaixa.Banco
                 // query.
                 string stParametros = String.Format("campos={0}&filtro=chave={1}", stCampos, stChave);
 
-                result = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", stParametros).GetResponseStream()).ReadToEnd();
+                result = LeResposta(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", stParametros);
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -139,7 +149,7 @@ namespace wsCaixa.Banco
                     stParametros = String.Format("campos=chave&visao={3}&filtro=cnf={0}+and+situacao=AUTORIZADA+and+cnpj={1}+and+serie={2}+and+dtautorizacao>={4}", stCodigoNF, this.Cnpj, stSerie, this.TipoNF == "nfce" ? "TspdNFCe" : "TspdNFe", "03/01/2022 10:00:00");
 
 
-                result = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", stParametros).GetResponseStream()).ReadToEnd();
+                result = LeResposta(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", stParametros);
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -165,14 +175,10 @@ namespace wsCaixa.Banco
 
             try
             {
-                StreamReader stream;
-
                 if (stSituacao.Length > 0)
-                    stream = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", String.Format("campos={5}&visao={3}&filtro=cNF={0}+and+situacao={4}+and+cnpj={1}+and+serie={2}", stCodigoNF, this.Cnpj, stSerie, this.TipoNF == "nfce" ? "TspdNFCe" : "TspdNFe", stSituacao, stCampos)).GetResponseStream());
+                    result = LeResposta(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", String.Format("campos={5}&visao={3}&filtro=cNF={0}+and+situacao={4}+and+cnpj={1}+and+serie={2}", stCodigoNF, this.Cnpj, stSerie, this.TipoNF == "nfce" ? "TspdNFCe" : "TspdNFe", stSituacao, stCampos));
                 else
-                    stream = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", String.Format("campos={4}&visao={3}&filtro=cNF={0}+and+cnpj={1}+and+serie={2}", stCodigoNF, this.Cnpj, stSerie, this.TipoNF == "nfce" ? "TspdNFCe" : "TspdNFe", stCampos)).GetResponseStream());
-
-                result = stream.ReadToEnd();
+                    result = LeResposta(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", String.Format("campos={4}&visao={3}&filtro=cNF={0}+and+cnpj={1}+and+serie={2}", stCodigoNF, this.Cnpj, stSerie, this.TipoNF == "nfce" ? "TspdNFCe" : "TspdNFe", stCampos));
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -204,7 +210,7 @@ namespace wsCaixa.Banco
             try
             {
                 DateTime dtInicial = DateTime.Now;
-                string resp = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/status", TipoNF), "GET", $"Grupo={this.Grupo}&CNPJ={Cnpj}").GetResponseStream()).ReadToEnd();
+                string resp = LeResposta(String.Format("/ManagerAPIWeb/{0}/status", TipoNF), "GET", $"Grupo={this.Grupo}&CNPJ={Cnpj}");
                 // The elapsed time covers the whole request and read. It is checked only after the
                 // empty, certificate and exception cases.
                 var tempoDispendido = DateTime.Now - dtInicial;
@@ -254,11 +260,10 @@ namespace wsCaixa.Banco
             {
                 // The tx2 payload is prefixed with a "Formato=tx2" line and then URL-encoded as a
                 // whole into the Arquivo field.
-                result = new StreamReader(Response_PageMethod(
+                result = LeResposta(
                                             String.Format("/ManagerAPIWeb/{0}/envia", TipoNF),
                                             "POST",
-                                            String.Format("Arquivo={0}", HttpUtility.UrlEncode(String.Format("Formato=tx2{0}{1}", Environment.NewLine, stTXT2)))).GetResponseStream())
-                            .ReadToEnd();
+                                            String.Format("Arquivo={0}", HttpUtility.UrlEncode(String.Format("Formato=tx2{0}{1}", Environment.NewLine, stTXT2))));
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -294,7 +299,7 @@ namespace wsCaixa.Banco
 
             try
             {
-                result = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", String.Format("campos=handle,chave,situacao,numero&filtro=numero={0}+and+cnpj={1}+and+serie={2}", stPonteiro, Cnpj, stSerie)).GetResponseStream()).ReadToEnd();
+                result = LeResposta(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF), "GET", String.Format("campos=handle,chave,situacao,numero&filtro=numero={0}+and+cnpj={1}+and+serie={2}", stPonteiro, Cnpj, stSerie));
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -320,7 +325,7 @@ namespace wsCaixa.Banco
 
             try
             {
-                result = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/resolve", TipoNF), "POST", String.Format("chavenota={0}&camposretorno=situacao", stChave)).GetResponseStream()).ReadToEnd();
+                result = LeResposta(String.Format("/ManagerAPIWeb/{0}/resolve", TipoNF), "POST", String.Format("chavenota={0}&camposretorno=situacao", stChave));
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -349,7 +354,7 @@ namespace wsCaixa.Banco
                 string stParametros = string.IsNullOrWhiteSpace(stTipoDocumento) ? String.Format("ChaveNota={0}&grupo={1}&cnpj={2}", stChave, this.Grupo, this.Cnpj)
                                                                                  : String.Format("ChaveNota={0}&grupo={1}&cnpj={2}&Documento={3}", stChave, this.Grupo, this.Cnpj, stTipoDocumento);
 
-                string result = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/xml", TipoNF), "GET", stParametros).GetResponseStream()).ReadToEnd();
+                string result = LeResposta(String.Format("/ManagerAPIWeb/{0}/xml", TipoNF), "GET", stParametros);
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -370,7 +375,7 @@ namespace wsCaixa.Banco
 
             try
             {
-                result = new StreamReader(Response_PageMethod(
+                result = LeResposta(
                                             String.Format("/ManagerAPIWeb/{0}/email", TipoNF),
                                             "POST",
                                             String.Format("grupo={0}&cnpj={1}&emaildestinatario={2}&chavenota={3}&assunto={4}",
@@ -378,8 +383,7 @@ namespace wsCaixa.Banco
                                                             stCNPJ,
                                                             HttpUtility.UrlEncode(stDestinatario),
                                                             stChave,
-                                                            HttpUtility.UrlEncode(stAssunto))).GetResponseStream())
-                            .ReadToEnd();
+                                                            HttpUtility.UrlEncode(stAssunto)));
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -404,7 +408,7 @@ namespace wsCaixa.Banco
 
             try
             {
-                result = new System.IO.StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/cancela", TipoNF), "POST", String.Format("ChaveNota={0}&Justificativa={1}", stChave, HttpUtility.UrlEncode(stMotivo))).GetResponseStream()).ReadToEnd();
+                result = LeResposta(String.Format("/ManagerAPIWeb/{0}/cancela", TipoNF), "POST", String.Format("ChaveNota={0}&Justificativa={1}", stChave, HttpUtility.UrlEncode(stMotivo)));
             }
             catch (Exception ex)
             {
@@ -439,7 +443,7 @@ namespace wsCaixa.Banco
             {
                 // url=1 makes the manager return a download URL instead of the document, and that
                 // URL is then fetched as bytes. Any failure yields null.
-                result = new System.IO.StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/imprime", TipoNF), "GET", String.Format("chavenota={0}&url=1", stChave)).GetResponseStream()).ReadToEnd();
+                result = LeResposta(String.Format("/ManagerAPIWeb/{0}/imprime", TipoNF), "GET", String.Format("chavenota={0}&url=1", stChave));
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -494,10 +498,9 @@ namespace wsCaixa.Banco
             var str = string.Empty;
             try
             {
-                str = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/importa", TipoNF),
+                str = LeResposta(String.Format("/ManagerAPIWeb/{0}/importa", TipoNF),
                                                                           "POST",
-                                                                          String.Format("Arquivo={0}", HttpUtility.UrlEncode(xml))).GetResponseStream())
-                                                                         .ReadToEnd();
+                                                                          String.Format("Arquivo={0}", HttpUtility.UrlEncode(xml)));
 
                 return str;
             }
@@ -517,10 +520,9 @@ namespace wsCaixa.Banco
 
             try
             {
-                result = new StreamReader(Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/prever", TipoNF),
+                result = LeResposta(String.Format("/ManagerAPIWeb/{0}/prever", TipoNF),
                                             "POST",
-                                            String.Format("Arquivo={0}&url=1", HttpUtility.UrlEncode(String.Format("Formato=tx2{0}{1}", Environment.NewLine, stTXT2)))).GetResponseStream())
-                            .ReadToEnd();
+                                            String.Format("Arquivo={0}&url=1", HttpUtility.UrlEncode(String.Format("Formato=tx2{0}{1}", Environment.NewLine, stTXT2))));
 
                 if (result.Split('|')[0].Equals("EXCEPTION"))
                 {
@@ -579,7 +581,7 @@ namespace wsCaixa.Banco
                     edoc.Grupo = tbTecnoSpeedServer.Rows[0]["tbSetupNfeTecnoSpeedServer_GRUPO"].ToString();
                     edoc.Cnpj = tbTecnoSpeedServer.Rows[0]["tbSetupNfeTecnoSpeedServer_CNPJ"].ToString();
 
-                    var st = new System.IO.StreamReader(edoc.Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF_),
+                    retornoErro.stMensagemRetorno = edoc.LeResposta(String.Format("/ManagerAPIWeb/{0}/consulta", TipoNF_),
                         "GET",
                         String.Format("encode={0}&grupo={1}&cnpj={2}&campos={3}&filtro={4}&limite={5}&ordem={6}&origem={7}", 
                         chave, edoc.Grupo, edoc.Cnpj,
@@ -587,9 +589,7 @@ namespace wsCaixa.Banco
                         filtro,
                         limite,
                         ordem,
-                        origem)).GetResponseStream());
-
-                    retornoErro.stMensagemRetorno = st.ReadToEnd();
+                        origem));
                 }
                 else
                 {
@@ -662,12 +662,10 @@ namespace wsCaixa.Banco
                     "FUSO=" + manifesto.Fuso + Environment.NewLine +
                     "Justificativa =" + manifesto.Justificativa);
 
-                    var st = new System.IO.StreamReader(edoc.Response_PageMethod(String.Format("/ManagerAPIWeb/{0}/envia", TipoNF_),
+                    retornoErro.stMensagemRetorno = edoc.LeResposta(String.Format("/ManagerAPIWeb/{0}/envia", TipoNF_),
                                         "POST",
                                         arquivo
-                    ).GetResponseStream());
-
-                    retornoErro.stMensagemRetorno = st.ReadToEnd();
+                    );
                 }
                 else
                 {
