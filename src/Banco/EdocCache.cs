@@ -20,10 +20,13 @@ namespace wsCaixa.Banco
         {
             // The key is uppercased, so "65/sp" and "65/SP" share one entry.
             string key = (stModelo + "/" + stUF).ToUpper();
-            // The dictionary is not locked, so concurrent first requests for a new key can race on
-            // Add.
-            if (!CachedItems.TryGetValue(key, out var o))
-                CachedItems.Add(key, o = new EdocCacheItem());
+            // The dictionary is locked while the entry for a key is looked up or added.
+            EdocCacheItem o;
+            lock (CachedItems)
+            {
+                if (!CachedItems.TryGetValue(key, out o))
+                    CachedItems.Add(key, o = new EdocCacheItem());
+            }
 
             return o.GetStatus(Validator);
         }
