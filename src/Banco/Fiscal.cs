@@ -307,8 +307,8 @@ namespace wsCaixa.Banco
                             Tran.Commit();
 
                             // The expedition update and the integration calls run after the
-                            // commit. If one of them throws, the catch below calls Rollback on a
-                            // transaction that is already committed, and stErro becomes "01" even
+                            // commit. If one of them throws, the catch below skips the rollback of
+                            // the already committed transaction, and stErro becomes "01" even
                             // though the invoice stays confirmed.
                             Omni.AtualizarPedidoExpedicao(stBanco, idNF);
 
@@ -325,7 +325,7 @@ namespace wsCaixa.Banco
                 }
                 catch (Exception ex)
                 {
-                    Tran.Rollback();
+                    if (Tran.Connection != null) Tran.Rollback();
                     Retorno.stErro = "01";
                     Retorno.stMensagemRetorno = ex.Message;
                 }
@@ -738,12 +738,12 @@ namespace wsCaixa.Banco
                                     // depends on that method.
                                     var setupELNELORPix = ELNELORPixAPI.SetupELNELORPix.Consultar(Conn, Tran, idFilial) ?? throw new Exception("Não é possível estornar essa venda pois foi feita via integração PIX. E a mesma se encontra inativa");
 
-                                    // cancelado is never reset inside the loop. Once one order
-                                    // succeeds, a later order that fails every attempt does not
-                                    // throw.
+                                    // cancelado is reset for each order, so any order that fails
+                                    // every attempt throws.
                                     var cancelado = false;
                                     foreach (DataRow row in dtElnelorPixMovimentos.Rows.Cast<DataRow>())
                                     {
+                                        cancelado = false;
                                         var orderId = row.Field<string>("tbCaixaMovimento_IntegradorOrder");
                                         Exception error = null;
                                         // Up to three attempts per order: index++ < 3 runs with
@@ -1484,8 +1484,8 @@ namespace wsCaixa.Banco
 
 
                         // This runs after the commit. A failure here goes to the catch, which
-                        // calls Rollback on a committed transaction and reports "01" even though
-                        // the issuance is saved.
+                        // skips the rollback of the committed transaction and reports "01" even
+                        // though the issuance is saved.
                         DataTable dtPedido = fnBanco.execute(string.Format("select tbpedidovenda_Id from tbpedidovenda where tbnotafiscal_id = {0}", stIdNF), stBanco);
                         
                         if (dtPedido != null && dtPedido.Rows.Count > 0)
@@ -1500,7 +1500,7 @@ namespace wsCaixa.Banco
                 }
                 catch (Exception ex)
                 {
-                    Tran.Rollback();
+                    if (Tran.Connection != null) Tran.Rollback();
                     Retorno.stErro = "01";
                     Retorno.stMensagemRetorno = ex.Message;
                 }
@@ -1613,7 +1613,7 @@ namespace wsCaixa.Banco
 		                                                                    C.cabec.value('(infCFe/ide/dEmi)[1]', 'nvarchar(max)') +
                                                                             C.cabec.value('(infCFe/ide/hEmi)[1]', 'nvarchar(max)') + '|' +
 		                                                                    C.cabec.value('(infCFe/total/vCFe)[1]', 'nvarchar(max)') + '|' +
-                                                                            C.cabec.value('(infCFe/dest/CPF)[1]', 'nvarchar(max)') + '|' +
+                                                                            isnull(C.cabec.value('(infCFe/dest/CPF)[1]', 'nvarchar(max)'), '') + '|' +
                                                                             (select top 1 tbSATCFe_AssinaturaQRCode from fiscal.tbSATCFe where tbNotaFiscal_id = {0} order by tbSATCFe_DTEmissao desc) DadosQRCode
                                                                     from @xml.nodes('/CFe') as C(cabec)", idNF), stBanco);
 
@@ -1712,8 +1712,8 @@ namespace wsCaixa.Banco
 		                                                                    C.cabec.value('(infCFe/ide/dEmi)[1]', 'nvarchar(max)') +
                                                                             C.cabec.value('(infCFe/ide/hEmi)[1]', 'nvarchar(max)') + '|' +
 		                                                                    C.cabec.value('(infCFe/total/vCFe)[1]', 'nvarchar(max)') + '|' +
-                                                                            C.cabec.value('(infCFe/dest/CPF)[1]', 'nvarchar(max)') + '|' +
-                                                                            (select top 1 tbSATCFe_AssinaturaQRCode from fiscal.tbSATCFe where tbNotaFiscal_id = {0}) DadosQRCode
+                                                                            isnull(C.cabec.value('(infCFe/dest/CPF)[1]', 'nvarchar(max)'), '') + '|' +
+                                                                            (select top 1 tbSATCFe_AssinaturaQRCode from fiscal.tbSATCFe where tbNotaFiscal_id = {0} and tbSATCFe_Status = 'E') DadosQRCode
                                                                     from @xml.nodes('/CFe') as C(cabec)", idNF), stBanco);
 
                 //Retorna o XML do cancelamento para gerar o QR Code e o codigo de barras
@@ -1727,8 +1727,8 @@ namespace wsCaixa.Banco
                                                                                         C.cabec.value('(infCFe/ide/dEmi)[1]', 'nvarchar(max)') +
                                                                                         C.cabec.value('(infCFe/ide/hEmi)[1]', 'nvarchar(max)') + '|' +
                                                                                         C.cabec.value('(infCFe/total/vCFe)[1]', 'nvarchar(max)') + '|' +
-                                                                                        C.cabec.value('(infCFe/dest/CPF)[1]', 'nvarchar(max)') + '|' +
-                                                                                        (select top 1 tbSATCFe_AssinaturaQRCode from fiscal.tbSATCFe where tbNotaFiscal_id = {0}) DadosQRCode
+                                                                                        isnull(C.cabec.value('(infCFe/dest/CPF)[1]', 'nvarchar(max)'), '') + '|' +
+                                                                                        (select top 1 tbSATCFe_AssinaturaQRCode from fiscal.tbSATCFe where tbNotaFiscal_id = {0} and tbSATCFe_Status = 'C') DadosQRCode
                                                                                 from @xml.nodes('/CFeCanc') as C(cabec)", idNF), stBanco);
 
                 if (dtXML.Rows.Count == 0 || dtXMLCanc.Rows.Count == 0)
