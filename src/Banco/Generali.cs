@@ -142,7 +142,7 @@ namespace wsCaixa.Banco
             string stMsg = string.Empty;
             Generali.RetornoJsonVoucher DadosRetorno = new Generali.RetornoJsonVoucher();
             Generali.TokenGenerali retorno = GetToken(stBanco);
-            if (retorno.error != "")
+            if (retorno.error_description != "")
             {
                 stMsg = retorno.error_description;
                 return stMsg;
@@ -220,7 +220,7 @@ namespace wsCaixa.Banco
             string stMsg = string.Empty;
             Generali.RetornoJsonVoucher DadosRetorno = new Generali.RetornoJsonVoucher();
             Generali.TokenGenerali retorno = GetToken(stBanco);
-            if (retorno.error != "")
+            if (retorno.error_description != "")
             {
                 stMsg = retorno.error_description;
                 return stMsg;
