@@ -57,7 +57,9 @@ namespace wsCaixa.Banco
                 // Timeout is in milliseconds, so 10000 means 10 seconds.
                 req.Timeout = 10000;
 
-                var resp = (HttpWebResponse)req.GetResponse();
+                using (var resp = (HttpWebResponse)req.GetResponse())
+                {
+                }
             }
             catch (Exception)
             {
