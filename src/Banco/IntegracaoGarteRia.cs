@@ -370,8 +370,8 @@ namespace wsCaixa.Banco
                 try
                 {
                     
-                    // The lookup also filters on type, but the update only matches order and item,
-                    // so an update can touch every type recorded for that item.
+                    // The lookup and the update both match order, item and type, so each type
+                    // keeps its own row for that item.
                     using (
                         SqlCommand cmdBD = new SqlCommand(
                             @"
@@ -389,7 +389,8 @@ namespace wsCaixa.Banco
                               Data = @Data,
                               TentarNovamente = @TentarNovamente
                      where tbPedidoVenda_Id = @tbPedidoVenda_Id
-                         and tbPedidoVendaItem_Item = @tbPedidoVendaItem_Item", conn, tran))
+                         and tbPedidoVendaItem_Item = @tbPedidoVendaItem_Item
+                         and Tipo = @tipo", conn, tran))
                     {
                         cmdBD.Parameters.AddRange(new[]
                                                   {
@@ -431,7 +432,7 @@ namespace wsCaixa.Banco
                                                         },
                                                         new SqlParameter("@TentarNovamente", SqlDbType.Bit)
                                                         {
-                                                            Value = retornoTim == null || retornoTim?.cod_importacao != null
+                                                            Value = retornoTim?.cod_importacao == null
                                                         }
                                                   }
                         );
@@ -659,7 +660,7 @@ namespace wsCaixa.Banco
             }
 
             DataTable BuscaPedidos = fnBanco.execute(
-                string.Format(@"select tbpedidovenda_id from tbpedidovenda where tbPedidoVenda_DTPedido between '{0}' and '{1}' and tbPedidoVenda_IDPedidoDevolucao is null 
+                string.Format(@"select tbpedidovenda_id from tbpedidovenda where convert(date, tbPedidoVenda_DTPedido) between '{0}' and '{1}' and tbPedidoVenda_IDPedidoDevolucao is null 
                                                                 and tbPedidoVenda_Recebido = 1",
                 Inicio.ToShortDateString(), Fim.ToShortDateString()), Banco);
                 
@@ -864,10 +865,9 @@ namespace wsCaixa.Banco
 
                     InsertLogIntegracao(Banco, stJsonEnvio, item, retornoTim);
 
-                    // Assumes a non-null error text in the first answer; a null one throws out of
-                    // the whole loop.
+                    // A first answer with no error text counts as lacking the success text.
                     if (retornoTim != null && retornoTim.Count > 0 &&
-                        !retornoTim[0].erro.Contains("sem erro, importado com sucesso."))
+                        retornoTim[0].erro?.Contains("sem erro, importado com sucesso.") != true)
                     {
                         lstBancosExec.Add(string.Format("IDPedido:{0} | Erro:{1}", item["ID"].ToString(), retornoTim[0].erro));
                     }
@@ -916,7 +916,7 @@ namespace wsCaixa.Banco
                             }
 
                             cmd.Parameters.Add(new SqlParameter("@Erro", SqlDbType.VarChar, 500)).Value = retornoTim[0].erro;
-                            cmd.Parameters.Add(new SqlParameter("@Cod_Importacao", SqlDbType.BigInt)).Value = retornoTim[0].cod_importacao;
+                            cmd.Parameters.Add(new SqlParameter("@Cod_Importacao", SqlDbType.BigInt)).Value = (object)retornoTim[0].cod_importacao ?? DBNull.Value;
                             cmd.Parameters.Add(new SqlParameter("@TentarNovamente", SqlDbType.Bit)).Value = 0;
                         }
                         else
