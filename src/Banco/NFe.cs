@@ -152,6 +152,7 @@ namespace wsCaixa.Banco
                                 // The situation field is dropped so the rest keeps the key-first
                                 // layout of a normal query reply.
                                 stRetorno = String.Join("|", retornosTimeout.Skip(1));
+                                stRetornoEnviaEDoc = stRetorno;
                             }
 
                             // Spaces are stripped and the text lower-cased before matching, so
@@ -218,6 +219,8 @@ namespace wsCaixa.Banco
                             Conn.Close();
 
                             string stNumNFE = CorrigiDuplicidade(stRetornoEDoc);
+                            if (stNumNFE.Equals(string.Empty))
+                                return false;
 
                             RecuperaDanfe(stRetornoEDoc);
 
@@ -370,7 +373,13 @@ namespace wsCaixa.Banco
                 }
                 catch (Exception ex)
                 {
-                    Tran.Rollback();
+                    try
+                    {
+                        Tran?.Rollback();
+                    }
+                    catch (Exception)
+                    {
+                    }
                     stMensagem = ex.Message;
                     bRetorno = false;
                 }
@@ -496,10 +505,10 @@ namespace wsCaixa.Banco
             // is not reused.
             DataTable dtValidaPonteiroDup = fnBanco.execute(string.Format(@"select tbnotafiscal_id from tbnotafiscal
 	                                                                where tbfiliais_id = {1}
-	                                                                and replace(replace(tbnotafiscal_notafiscal, 'NFe-', ''), 'NFc-', '') = right('{0}', 6)
+	                                                                and replace(replace(tbnotafiscal_notafiscal, 'NFe-', ''), 'NFc-', '') = right('000000{0}', 6)
                                                                     and tbNotaFiscal_Serie = {2}
-                                                                    and (charindex(tbnotafiscal_notafiscal, 'NFe-', 0) > 0 or
-    	                                                                 charindex(tbnotafiscal_notafiscal, 'NFc-', 0) > 0)
+                                                                    and (charindex('NFe-', tbnotafiscal_notafiscal, 0) > 0 or
+    	                                                                 charindex('NFc-', tbnotafiscal_notafiscal, 0) > 0)
 	                                                                and tbnotafiscal_status = 'E'", Convert.ToInt32(stPonteiroNF), idFilial, stSerie), stBanco);
 
             if (dtValidaPonteiroDup != null && dtValidaPonteiroDup.Rows.Count > 0)
@@ -1503,7 +1512,8 @@ namespace wsCaixa.Banco
 
                 if (retornoConsulta.ToUpper().Contains("AUTORIZADA"))
                 {
-                    CorrigiDuplicidade(retornoConsulta.Split('|')[1].ToString());
+                    if (CorrigiDuplicidade(retornoConsulta.Split('|')[1].ToString()).Equals(string.Empty))
+                        return stMensagem;
                     RecuperaDanfe(retornoConsulta.Split('|')[1].ToString());
 
                     return "Ocorreu uma duplicidade e o sistema realizou a correção. Caso esta não seja a nota da venda, tente emitir novamente através do Emissor Fiscal!";
@@ -1545,7 +1555,8 @@ namespace wsCaixa.Banco
                 retornoConsulta = linhas.Where(x => x.Contains("REJEITADA")).First();
             if (retornoConsulta.Contains("AUTORIZADA"))
             {
-                CorrigiDuplicidade(retornoConsulta.Split('|')[1].ToString());
+                if (CorrigiDuplicidade(retornoConsulta.Split('|')[1].ToString()).Equals(string.Empty))
+                    return stMensagem;
                 RecuperaDanfe(chave);
                 return "Ocorreu uma duplicidade e o sistema realizou a correção. Caso esta não seja a nota da venda, tente emitir novamente através do Emissor Fiscal!";
             }
