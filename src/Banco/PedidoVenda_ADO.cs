@@ -89,7 +89,7 @@ namespace wsCaixa.Banco
                                                                                          set @iDocFiscal = 2
                                                                                  end 
         
-                                                                                 if (select isnull(tbClientes_Estrangeiro,0) from tbclientes where tbclientes_cpfcnpj = @cpfCliente) = 1 and @iDocFiscal = 0
+                                                                                 if (select isnull(tbClientes_Estrangeiro,0) from tbclientes where tbclientes_cpfcnpj = @cpfCliente) = 1 and @iDocFiscal <> 0
                                                                                  begin
                                                                                          if ((select tbPedidoVenda_Modalidade from tbpedidovenda where tbpedidovenda_id = @idPedido) in ('1','3','4'))
                                                                                              set @iDocFiscal = 2
@@ -868,9 +868,9 @@ namespace wsCaixa.Banco
         }
 
         /// <summary>
-        /// Deletes an order through SP_FL_ExcluiPedido inside a transaction. After that it notifies
-        /// the operator integration, sends a points-reversal SMS when points were earned, and
-        /// cancels any trade-in voucher. The returned stErro is "00" on success and "01" on
+        /// Deletes an order through SP_FL_ExcluiPedido and cancels any trade-in voucher inside a
+        /// transaction. After that it notifies the operator integration and sends a points-reversal
+        /// SMS when points were earned. The returned stErro is "00" on success and "01" on
         /// failure.
         /// </summary>
         public RetornoErro ProcExcluiPedido(string stBanco, int idPedido, int idUsuario)
@@ -916,6 +916,19 @@ namespace wsCaixa.Banco
                         }
                         else
                         {
+                            // Trade-in voucher cancellation runs before the commit, using the same
+                            // connection and transaction. A non-empty message rolls back the
+                            // deletion and is returned as the error text.
+                            TrocaFone _tf = new TrocaFone();
+                            Retorno.stMensagemRetorno = _tf.CancelaVoucherTrocaFone(stBanco, idPedido.ToString(), conn, tran, true);
+
+                            if (!Retorno.stMensagemRetorno.Equals(string.Empty))
+                            {
+                                Retorno.stErro = "01";
+                                tran.Rollback();
+                                return Retorno;
+                            }
+
                             tran.Commit();
                             Retorno.stErro = "00";
                             Retorno.stMensagemRetorno = "Operação executada com sucesso!";
@@ -974,16 +987,6 @@ namespace wsCaixa.Banco
                             }
                         }
 
-                        // Trade-in voucher cancellation runs on both branches, using the same
-                        // connection and transaction. Its message replaces stMensagemRetorno, so
-                        // an empty string here overwrites the success or error text.
-                        TrocaFone _tf = new TrocaFone();
-                        Retorno.stMensagemRetorno = _tf.CancelaVoucherTrocaFone(stBanco, idPedido.ToString(), conn, tran, true);
-
-                        if (!Retorno.stMensagemRetorno.Equals(string.Empty))
-                        {
-                            tran.Rollback();
-                        }
                     }
                 }
                 catch (Exception ex)
@@ -992,7 +995,8 @@ namespace wsCaixa.Banco
                     // with the exception text.
                     Retorno.stErro = "01";
                     Retorno.stMensagemRetorno = ex.Message;
-                    tran.Rollback();
+                    if (tran.Connection != null)
+                        tran.Rollback();
                 }
 
                 conn.Close();
@@ -1967,7 +1971,7 @@ namespace wsCaixa.Banco
                     // on the same number is reused. The top-up is appended to it as the next item,
                     // and its value is added to the order total.
                     DataTable dtPedido = ExecutaConsulta(@"select tbpedidovenda_id,
-                                                                            (select tbpedidovendaitem_item from tbpedidovendaitem where tbpedidovendaitem.tbpedidovenda_id = tbpedidovenda.tbpedidovenda_id) item
+                                                                            (select max(tbpedidovendaitem_item) from tbpedidovendaitem where tbpedidovendaitem.tbpedidovenda_id = tbpedidovenda.tbpedidovenda_id) item
                                                                             from tbpedidovenda
                                                                             where tbClientes_CPFCNPJ = @Cpf
                                                                             and dbo.sodata(tbPedidoVenda_DTPedido) = dbo.sodata(getdate())
