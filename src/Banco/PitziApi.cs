@@ -53,6 +53,8 @@ namespace wsCaixa.Banco
         {
             return ReadResult<PitziProductList>(MakeRequest(pitzi, $"/v2/products/tac_search", "GET", new Dictionary<string, object>
             {
+                ["tac"] = string.IsNullOrWhiteSpace(tac) ? null : tac,
+                ["description"] = string.IsNullOrWhiteSpace(description) ? null : description,
                 ["ean"] = string.IsNullOrWhiteSpace(ean) ? null : ean,
                 ["plan"] = plan,
                 ["device_price"] = device_price == decimal.Zero ? null : (object)device_price
