@@ -9,6 +9,8 @@ namespace wsCaixa.Banco
 {
     public class PitziDao2
     {
+        [ThreadStatic]
+        private static SqlTransaction tranAtual;
         /// <summary>
         /// Quotes the provider price for a device. When registro is true and the provider already
         /// has an active order for this IMEI on the same plan, the price is taken from that order,
@@ -32,7 +34,7 @@ namespace wsCaixa.Banco
                     var order = searchOrder.value?.order;
                     // IsOk only checks that value is non-null, so order can still be null here
                     // when the body has no order object.
-                    if (searchOrder.IsOk() && order.active)
+                    if (searchOrder.IsOk() && order != null && order.active)
                     {                       
                        // The plan on the existing order must match the requested plan, compared as
                        // text. If it differs, the existing order is ignored and a new quote is
@@ -135,8 +137,9 @@ namespace wsCaixa.Banco
                     var Serial = garantia["Serial"].ToString();
                     var idPedido = Convert.ToInt64(garantia["idPedido"]);
                     var item = Convert.ToInt32(garantia["Item"]);
-                    // The credential lookup and the update in AtivarOrder use Conn directly, not
-                    // Tran.
+                    // The credential lookup and the update in AtivarOrder use Conn with the
+                    // caller's Tran.
+                    tranAtual = Tran;
                     var pitzi = RetornaCredenciais(Conn, idPedido, Serial, item);
                     // forced = true sends a standard order even if a policy number is already
                     // stored, and skips the representative endpoint.
@@ -145,6 +148,10 @@ namespace wsCaixa.Banco
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                tranAtual = null;
             }
         }
 
@@ -348,6 +355,7 @@ namespace wsCaixa.Banco
                     command.Parameters.AddWithValue("@IdPedido", pitzi.IdPedido);
                     command.Parameters.AddWithValue("@Serial", pitzi.Serial);
                     command.Parameters.AddWithValue("@Item", pitzi.Item);
+                    command.Transaction = tranAtual;
                     command.ExecuteNonQuery();
                 }
             }
@@ -391,6 +399,7 @@ namespace wsCaixa.Banco
                 command.Parameters.AddWithValue("tbPedidoVenda_id", idPedido);
                 command.Parameters.AddWithValue("tbEstoqueSeriais_Serial", stSerial);
                 command.Parameters.AddWithValue("Item", numItem);
+                command.Transaction = tranAtual;
                 pitzi = fnBanco.ConvertInto<PitziGarantia>(command.ExecuteReader()).FirstOrDefault();
             }
 
@@ -482,6 +491,7 @@ namespace wsCaixa.Banco
                 command.Parameters.AddWithValue("tbPedidoVenda_id", idPedido);
                 command.Parameters.AddWithValue("tbEstoqueSeriais_Serial", stSerial);
                 command.Parameters.AddWithValue("Item", numItem);
+                command.Transaction = tranAtual;
                 return fnBanco.ConvertInto<PitziOrderCreate>(command.ExecuteReader()).FirstOrDefault();
             }
         }
