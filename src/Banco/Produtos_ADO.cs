@@ -211,10 +211,10 @@ namespace wsCaixa.Banco
                   else Begin
                       Select @id = tbEstoqueSeriais_id from tbestoqueseriais where tbestoqueseriais_serial = @Serial
                       Select @idRfid = Id from tbEstoqueRFID where CodigoRFID = @Serial
-                      if ((select tbestoqueficha_id from tbestoqueseriais where tbEstoqueSeriais_id = @id) != 
-                          (select tbestoqueficha_id from tbestoqueficha where tbestoqueficha_referencia = @Referencia)) and
-                          ((select tbestoqueficha_id from tbEstoqueRFID where Id = @idRfid) != 
-                          (select tbestoqueficha_id from tbestoqueficha where tbestoqueficha_referencia = @Referencia))
+                      if (isnull((select tbestoqueficha_id from tbestoqueseriais where tbEstoqueSeriais_id = @id), 0) != 
+                          isnull((select tbestoqueficha_id from tbestoqueficha where tbestoqueficha_referencia = @Referencia), -1)) and
+                          (isnull((select tbestoqueficha_id from tbEstoqueRFID where Id = @idRfid), 0) != 
+                          isnull((select tbestoqueficha_id from tbestoqueficha where tbestoqueficha_referencia = @Referencia), -1))
                           set @MSG = 'O serial/RFID ' + @serial + ' não pertence à referência ' + @Referencia + '!' 
                       else
                       if isnull( (Select tbEstoqueSeriaisFilial_disponivel from tbEstoqueSeriaisFilial
