@@ -72,10 +72,10 @@ namespace wsCaixa.Banco
                         cmd.Parameters.Add(new SqlParameter("@ECF_Acrescimo", this.Acrescimo));
                         cmd.Parameters.Add(new SqlParameter("@ECF_Liquido", this.TotalItem));
                         cmd.Parameters.Add(new SqlParameter("@ECF_Totalizador", this.Totalizador));
-                        cmd.Parameters.Add(new SqlParameter("@ECF_ItemCancelado", "N"));
+                        cmd.Parameters.Add(new SqlParameter("@ECF_ItemCancelado", this.Cancelamento ?? "N"));
                         cmd.Parameters.Add(new SqlParameter("@ECF_QtdeCancelado", this.QtdCancelada));
                         cmd.Parameters.Add(new SqlParameter("@ECF_ValorCancelado", this.ValorCancelado));
-                        cmd.Parameters.Add(new SqlParameter("@ECF_CancelaItem", "0000000000000"));
+                        cmd.Parameters.Add(new SqlParameter("@ECF_CancelaItem", this.CancelamentoAcrescimo ?? "0000000000000"));
                         cmd.Parameters.Add(new SqlParameter("@ECF_IAT", "A"));
                         cmd.Parameters.Add(new SqlParameter("@ECF_IPPT", "T"));
                         cmd.Parameters.Add(new SqlParameter("@ECF_DecimaisQtde", "0"));
@@ -91,6 +91,7 @@ namespace wsCaixa.Banco
                     {
                         sqlTrans.Rollback();
                         sqlConn.Close();
+                        throw;
                     }
                 }
             }
