@@ -27,7 +27,7 @@ namespace wsCaixa.Banco
                 SqlTransaction sqlTrans = sqlConn.BeginTransaction();
 
                 R1 Reg1 = new R1();
-                Reg1.GravaRegistroR1(sqlConn, sqlTrans, DateTime.Now.ToShortDateString(), this.SerieECF, IdFilial);
+                Reg1.GravaRegistroR1(sqlConn, sqlTrans, dataMovimento, this.SerieECF, IdFilial);
 
                 using (SqlCommand cmd = new SqlCommand())
                 {
@@ -68,6 +68,7 @@ namespace wsCaixa.Banco
                     {
                         sqlTrans.Rollback();
                         sqlConn.Close();
+                        throw;
                     }
                 }
             }
