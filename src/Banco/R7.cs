@@ -63,6 +63,7 @@ namespace wsCaixa.Banco
                     {
                         sqlTrans.Rollback();
                         sqlConn.Close();
+                        throw;
                     }
                 }
             }
