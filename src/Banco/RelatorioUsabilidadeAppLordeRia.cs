@@ -39,7 +39,7 @@ namespace wsCaixa.Banco
                                 set @dtInicial = '01/' + convert(char(2),MONTH(GETDATE()))+ '/' + convert(char(4), YEAR(GETDATE()));
                                 set @dtFinal = CONVERT(date,DATEADD(DAY, -1, GETDATE()))
 
-                                if(DATEPART(month,@dtInicial) > DATEPART(month,@dtFinal))
+                                if(@dtInicial > @dtFinal)
 	                                set @dtInicial = '01/' + convert(char(2),MONTH(@dtFinal))+ '/' + convert(char(4), YEAR(@dtFinal));
                                 --------------------------------------------------------------------------------------------------------
                                 declare @Retorno table (dt_servico datetime, cod_Protocolo_Venda varchar(50), num_telefone varchar(20), Tipo_de_Servico varchar(50), custcode_nivel_75 varchar(50), descricao_plano varchar(100))                               
