@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Net;
 using System.IO;
+using System.Globalization;
 
 namespace wsCaixa.Banco
 {
@@ -13,8 +14,8 @@ namespace wsCaixa.Banco
     public class TrocaFone
     {
         /// <summary>
-        /// Returns true when the order has no vouchers. Otherwise it returns from inside the loop
-        /// after the first request, so only one request is made per call.
+        /// Returns true when the order has no vouchers or every voucher was cancelled, and false at
+        /// the first voucher whose request fails.
         /// </summary>
         public bool CancelaVoucherTrocaFone(string stBanco, string IdPedido, bool blHomolog)
         {
@@ -41,16 +42,16 @@ namespace wsCaixa.Banco
                             // The text values are JSON-escaped, while ValorTroca is inserted
                             // unquoted as a number, so its string form must be a valid JSON
                             // number.
-                            Json = string.Format(@"{{ ""controlCode"":{0}, ""total"": {1}, ""storeIdentificationNumber"":{2}, ""clientIdentificationNumber"": {3} }}", Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["Pedido"].ToString()), dtVoucher.Rows[0]["ValorTroca"].ToString(), Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["CNPJ"].ToString()), Newtonsoft.Json.JsonConvert.ToString(dtVoucher.Rows[0]["CPF"].ToString()));
+                            Json = string.Format(@"{{ ""controlCode"":{0}, ""total"": {1}, ""storeIdentificationNumber"":{2}, ""clientIdentificationNumber"": {3} }}", Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["Pedido"].ToString()), Convert.ToString(rw["ValorTroca"], CultureInfo.InvariantCulture), Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["CNPJ"].ToString()), Newtonsoft.Json.JsonConvert.ToString(rw["CPF"].ToString()));
                             // blHomolog picks the staging or the production host, and the two use
                             // different paths and query parameters.
                             if (blHomolog)
                             {
-                                urlAPIPedido = string.Format(@"https://api-staging.trocafone.com/partner/v2/orders/{0}/cancel?api_key={1}", dtVoucher.Rows[0]["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
+                                urlAPIPedido = string.Format(@"https://api-staging.trocafone.com/partner/v2/orders/{0}/cancel?api_key={1}", rw["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
                             }
                             else
                             {
-                                urlAPIPedido = string.Format(@"https://api-partner.trocafone.com/partner/v2/orders/query?clientIdentificationNumber={0}&api_key={1}", dtVoucher.Rows[0]["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
+                                urlAPIPedido = string.Format(@"https://api-partner.trocafone.com/partner/v2/orders/query?clientIdentificationNumber={0}&api_key={1}", rw["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
                             }
 
                             var httpWebRequest = (HttpWebRequest)WebRequest.Create(urlAPIPedido);
@@ -76,10 +77,6 @@ namespace wsCaixa.Banco
                                 // but not inspected. A non-200 status throws in GetResponse and
                                 // goes to the outer catch.
                                 if (httpResponsePedido.StatusCode.ToString() != "OK")
-                                {
-                                    return true;
-                                }
-                                else
                                     return false;
                             }
                             catch
@@ -123,14 +120,14 @@ namespace wsCaixa.Banco
                                                                                      where pv.tbPedidoVenda_id = {0}", idPedidoFiltro), Conn, Tran, false);
                         try
                         {
-                            Json = string.Format(@"{{ ""controlCode"":{0}, ""total"": {1}, ""storeIdentificationNumber"":{2}, ""clientIdentificationNumber"": {3} }}", Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["Pedido"].ToString()), dtVoucher.Rows[0]["ValorTroca"].ToString(), Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["CNPJ"].ToString()), Newtonsoft.Json.JsonConvert.ToString(dtVoucher.Rows[0]["CPF"].ToString()));
+                            Json = string.Format(@"{{ ""controlCode"":{0}, ""total"": {1}, ""storeIdentificationNumber"":{2}, ""clientIdentificationNumber"": {3} }}", Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["Pedido"].ToString()), Convert.ToString(rw["ValorTroca"], CultureInfo.InvariantCulture), Newtonsoft.Json.JsonConvert.ToString(dtPedido.Rows[0]["CNPJ"].ToString()), Newtonsoft.Json.JsonConvert.ToString(rw["CPF"].ToString()));
                             if (blHomolog)
                             {
-                                urlAPIPedido = string.Format(@"https://api-staging.trocafone.com/partner/v2/orders/{0}/cancel?api_key={1}", dtVoucher.Rows[0]["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
+                                urlAPIPedido = string.Format(@"https://api-staging.trocafone.com/partner/v2/orders/{0}/cancel?api_key={1}", rw["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
                             }
                             else
                             {
-                                urlAPIPedido = string.Format(@"https://api-partner.trocafone.com/partner/v2/orders/query?clientIdentificationNumber={0}&api_key={1}", dtVoucher.Rows[0]["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
+                                urlAPIPedido = string.Format(@"https://api-partner.trocafone.com/partner/v2/orders/query?clientIdentificationNumber={0}&api_key={1}", rw["NumeroOs"].ToString(), dtApi.Rows[0]["Senha"].ToString());
                             }
 
                             var httpWebRequest = (HttpWebRequest)WebRequest.Create(urlAPIPedido);
