@@ -228,7 +228,7 @@ namespace wsCaixa.Banco
                                                                     where (tbLoginFiliais.tbFiliais_id = {lIdFilial} or tbUsuarios.tbFiliais_id = {lIdFilial})
                                                                         and tbUsuarios.tbUsuarios_Bloqueado = 0
                                                                         and tbUsuarios.tbUsuarios_Vendedor  = 1
-                                                                        and tbLoginFiliais.tbLoginFiliais_Ativo = 1
+                                                                        and (tbLoginFiliais.tbLoginFiliais_Ativo = 1 or tbUsuarios.tbFiliais_id = {lIdFilial})
                                                                     order by tbUsuarios.tbUsuarios_Nome", stNomeBanco);
             if (dt != null && dt.Rows.Count > 0)
                 return dt;
