@@ -83,6 +83,8 @@ namespace wsCaixa.Banco
 					tran.Rollback();
 
 					cn.Close();
+
+					throw;
 				}
 			}
 		}
