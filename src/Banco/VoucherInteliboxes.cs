@@ -65,9 +65,11 @@ namespace wsCaixa.Banco
                     streamWriter.Close();
                 }
 
-                // The response is never read or disposed; a non-success status throws inside
+                // The response is never read; a non-success status throws inside
                 // GetResponse and is swallowed like any other error.
-                var httpResponse = httpWebRequest.GetResponse();
+                using (var httpResponse = httpWebRequest.GetResponse())
+                {
+                }
             }
             catch
             {
