@@ -216,17 +216,20 @@ namespace wsCaixa.Banco
                     streamWriter.Close();
                 }
 
-                var resp = (HttpWebResponse)req.GetResponse();
+                using (var resp = (HttpWebResponse)req.GetResponse())
+                using (var rd = new StreamReader(resp.GetResponseStream()))
+                {
+                    var results = rd.ReadToEnd().ToString();
 
-                var rd = new StreamReader(resp.GetResponseStream());
-                var results = rd.ReadToEnd().ToString();
-
-                return results;
+                    return results;
+                }
             }
             catch (WebException ex)
             {
-                var resp = ex.Response;
-                return ex.Message;
+                using (var resp = ex.Response)
+                {
+                    return ex.Message;
+                }
             }
             catch (Exception ex)
             {
