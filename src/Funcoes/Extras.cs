@@ -342,7 +342,7 @@ namespace Funcoes
         /// markers never match here.
         /// </summary>
         static readonly Regex RegexPlaceholder = new Regex(@"\{\{([a-zA-Z0-9\-_]+)\}\}");
-        static readonly Regex RegexAttachment = new Regex(@"\{\{@(.*):(.+)\}\}");
+        static readonly Regex RegexAttachment = new Regex(@"\{\{@([^}]*):([^}]+)\}\}");
         #endregion
     }
 }
