@@ -268,7 +268,7 @@ namespace Funcoes
         public void Finish()
         {
             HttpCapture current = Captures.LastOrDefault();
-            if (current == null)
+            if (current == null || current.StatusCode != 0 || current.Exception != null)
                 return;
 
             try
