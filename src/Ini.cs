@@ -77,12 +77,12 @@ public class Ini
          else
          {
             // The split is at the first '=' only, so "a=b=c" gives key "a" and value "b=c". The
-            // key is not trimmed, so "a =1" is stored under "a ".
+            // key and value are trimmed, so "a = 1" is stored under "a" with value "1".
             idx = text.IndexOf("=");
             if (idx == -1)
                section[text] = "";
             else
-               section[text.Substring(0, idx)] = text.Substring(idx + 1);
+               section[text.Substring(0, idx).Trim()] = text.Substring(idx + 1).Trim();
          }
       }
    }
@@ -131,7 +131,7 @@ public class Ini
    public void Save()
    {
       StringBuilder newTxt = new StringBuilder();
-      foreach (var section in ini)
+      foreach (var section in ini.OrderBy(s => s.Key != ""))
       {
          // The unnamed section is written without a header, so its entries stay at the top of the
          // file.
