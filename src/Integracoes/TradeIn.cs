@@ -419,7 +419,7 @@ namespace wsCaixa.Integracoes
                 string mensagem = "Não foi possível localizar nenhum lançamento de voucher para o CPF " + cpf + "!";
 
                 bool possuiVoucherCfg = false;
-                // This filter list is shared across configurations. A later configuration keeps
+                // This filter list is reset for each configuration. A later condition keeps
                 // narrowing what earlier ones left, and falls back to the full item list only when
                 // that result is empty.
                 List<ItensVenda> itensVendaFiltrados = new List<ItensVenda>();
@@ -430,6 +430,7 @@ namespace wsCaixa.Integracoes
                         var condicoes = ConsultarCondicoes(conn, voucherConfig.Id);
                         if (condicoes.Count > 0)
                         {
+                            itensVendaFiltrados = new List<ItensVenda>();
                             foreach (var condicao in condicoes)
                             {
                                 if (condicao.Condicao == "Fabricante")
@@ -800,7 +801,7 @@ namespace wsCaixa.Integracoes
                                                                 and similar.UrlProducao = cvt.UrlProducao
                                                                 and similar.Usuario = cvt.Usuario
                                                                 and similar.Senha = cvt.Senha 
-                                                                and similar.tbFiliais_id = cvt.tbFiliais_id 
+                                                                and similar.tbFiliais_id = @filial 
                                                                 and similar.Status = 'ATIVO'));
                     ", sqlConnection))
             {
@@ -1551,8 +1552,13 @@ namespace wsCaixa.Integracoes
                 /// <param name="token">Token de autenticação</param>
                 /// <param name="code">Código do voucher a ser queimado</param>
                 /// <returns></returns>
-                public static bool BurnVoucher(string url, string token, string code) =>
-                    ((HttpWebResponse)Http.MakeWithBody(url, "v1/vouchers/burnvoucher/" + code, new { }, "POST", null, GetHeaders(token)).GetResponse()).StatusCode == HttpStatusCode.OK;
+                public static bool BurnVoucher(string url, string token, string code)
+                {
+                    using (var response = (HttpWebResponse)Http.MakeWithBody(url, "v1/vouchers/burnvoucher/" + code, new { }, "POST", null, GetHeaders(token)).GetResponse())
+                    {
+                        return response.StatusCode == HttpStatusCode.OK;
+                    }
+                }
                 
                 /// <summary>
                 /// Restaura o voucher informado 
@@ -1561,8 +1567,13 @@ namespace wsCaixa.Integracoes
                 /// <param name="token">Token de autenticação</param>
                 /// <param name="code">Código do voucher a ser restaurado</param>
                 /// <returns></returns>
-                public static bool RestoreVoucher(string url, string token, string code) =>
-                    ((HttpWebResponse)Http.MakeWithBody(url, "v1/vouchers/restorevoucher/" + code, new { }, "POST", null, GetHeaders(token)).GetResponse()).StatusCode == HttpStatusCode.OK;
+                public static bool RestoreVoucher(string url, string token, string code)
+                {
+                    using (var response = (HttpWebResponse)Http.MakeWithBody(url, "v1/vouchers/restorevoucher/" + code, new { }, "POST", null, GetHeaders(token)).GetResponse())
+                    {
+                        return response.StatusCode == HttpStatusCode.OK;
+                    }
+                }
             }
 
             public override void PopulateToken(bool onlyRefresh)
@@ -1725,7 +1736,7 @@ namespace wsCaixa.Integracoes
                         // exception. Parse failures fall through to rethrow the original.
                         throw new TradeInServiceException(JsonConvert.DeserializeObject<DojiError>(webex.Message, DojiApi.JsonSettings).Message);
                     }
-                    catch (JsonSerializationException) { }
+                    catch (JsonException) { }
                     throw webex;
                 }
             }
@@ -1813,12 +1824,12 @@ namespace wsCaixa.Integracoes
             public override List<VoucherTerceiro> InternalConsultarVouchers(string cpf)
             {
                 var result = ExecuteRouter((url, token) => OutletDoCelularApi.ConsultarVoucher(url, token, cpf, null), null);
-                if (result == null || result.Data == null)
+                if (result == null || result.Data == null || !result.Success)
                 {
                     return new List<VoucherTerceiro>();
                 }
                 // The supplier returns a single order per CPF lookup. Convert yields null when
-                // Success is false, so the list can hold a null.
+                // Success is false, which is answered above with an empty list.
                 return new List<VoucherTerceiro>() { Convert(result) };
             }
 
@@ -2037,7 +2048,7 @@ namespace wsCaixa.Integracoes
                 {
                     // The supplier returns one voucher per CPF, wrapped here as a one-item list.
                     DimoVoucher response = Http.ReadResult<DimoVoucher>(
-                        Http.MakeRequest(url, $"voucher?cpf={cpf}", "GET", new Dictionary<string, object>
+                        Http.MakeRequest(url, $"voucher?cpf={cpf}", "GET", null, new Dictionary<string, string>
                         {
                             { "Authorization", "Bearer " + token }
                         }), true);
