@@ -36,11 +36,10 @@ public sealed class ReportServerCredentials : IReportServerCredentials
             string usuario = ConfigurationManager.AppSettings["ssrs_usuario"];
             string senha = ConfigurationManager.AppSettings["ssrs_senha"];
             
-            // Se não configurado, usar Administrator como padrão
+            // Se não configurado, usar as credenciais padrão do processo
             if (string.IsNullOrEmpty(usuario) && string.IsNullOrEmpty(senha))
             {
-                usuario = "Administrator";
-                senha = "CHANGE_ME_PASSWORD";
+                return CredentialCache.DefaultNetworkCredentials;
             }
             
             return new NetworkCredential(usuario, senha);
