@@ -57,9 +57,7 @@ namespace wsCaixa.Banco
                 // Timeout is in milliseconds, so 10000 means 10 seconds.
                 req.Timeout = 10000;
 
-                using (var resp = (HttpWebResponse)req.GetResponse())
-                {
-                }
+                req.GetResponse().Dispose();
             }
             catch (Exception)
             {

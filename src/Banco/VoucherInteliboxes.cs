@@ -67,9 +67,7 @@ namespace wsCaixa.Banco
 
                 // The response is never read; a non-success status throws inside
                 // GetResponse and is swallowed like any other error.
-                using (var httpResponse = httpWebRequest.GetResponse())
-                {
-                }
+                httpWebRequest.GetResponse().Dispose();
             }
             catch
             {
