@@ -9,8 +9,6 @@ namespace wsCaixa.Banco
 {
     public class PitziDao2
     {
-        [ThreadStatic]
-        private static SqlTransaction tranAtual;
         /// <summary>
         /// Quotes the provider price for a device. When registro is true and the provider already
         /// has an active order for this IMEI on the same plan, the price is taken from that order,
@@ -139,19 +137,14 @@ namespace wsCaixa.Banco
                     var item = Convert.ToInt32(garantia["Item"]);
                     // The credential lookup and the update in AtivarOrder use Conn with the
                     // caller's Tran.
-                    tranAtual = Tran;
-                    var pitzi = RetornaCredenciais(Conn, idPedido, Serial, item);
+                    var pitzi = RetornaCredenciais(Conn, idPedido, Serial, item, Tran);
                     // forced = true sends a standard order even if a policy number is already
                     // stored, and skips the representative endpoint.
-                    AtivarOrder(Conn, pitzi, true);
+                    AtivarOrder(Conn, pitzi, true, Tran);
                 }
             }
             catch (Exception)
             {
-            }
-            finally
-            {
-                tranAtual = null;
             }
         }
 
@@ -309,7 +302,7 @@ namespace wsCaixa.Banco
         /// policy number on the warranty row. Unless forced, a warranty that already has a policy
         /// number is rejected to avoid duplicate orders.
         /// </summary>
-        static PitziOrderPatial AtivarOrder(SqlConnection connection, PitziGarantia pitzi, bool forced)
+        static PitziOrderPatial AtivarOrder(SqlConnection connection, PitziGarantia pitzi, bool forced, SqlTransaction transaction = null)
         {
             if (pitzi.IdPedido == 0)
             {
@@ -324,7 +317,7 @@ namespace wsCaixa.Banco
                 throw new PitziException("O pedido de ordem na Pitzi já foi encaminhado!");
             }
 
-            var order = PegarDados(connection, pitzi.IdPedido, pitzi.Serial, pitzi.Item);
+            var order = PegarDados(connection, pitzi.IdPedido, pitzi.Serial, pitzi.Item, transaction);
             // Website-received warranties go to the representative-orders endpoint. Every other
             // case, and every forced call, uses the normal orders endpoint.
             var response = !pitzi.RecebimentoWebSite || forced ? PitziApi.CreateOrder(pitzi, order) : PitziApi.CreateRepresentantOrder(pitzi, order);
@@ -355,7 +348,7 @@ namespace wsCaixa.Banco
                     command.Parameters.AddWithValue("@IdPedido", pitzi.IdPedido);
                     command.Parameters.AddWithValue("@Serial", pitzi.Serial);
                     command.Parameters.AddWithValue("@Item", pitzi.Item);
-                    command.Transaction = tranAtual;
+                    command.Transaction = transaction;
                     command.ExecuteNonQuery();
                 }
             }
@@ -368,7 +361,7 @@ namespace wsCaixa.Banco
         /// recent sale date. It throws if the store has no type 4 warranty configuration for this
         /// item.
         /// </summary>
-        static PitziGarantia RetornaCredenciais(SqlConnection connection, long idPedido, string stSerial, int numItem)
+        static PitziGarantia RetornaCredenciais(SqlConnection connection, long idPedido, string stSerial, int numItem, SqlTransaction transaction = null)
         {
             PitziGarantia pitzi;
 
@@ -399,7 +392,7 @@ namespace wsCaixa.Banco
                 command.Parameters.AddWithValue("tbPedidoVenda_id", idPedido);
                 command.Parameters.AddWithValue("tbEstoqueSeriais_Serial", stSerial);
                 command.Parameters.AddWithValue("Item", numItem);
-                command.Transaction = tranAtual;
+                command.Transaction = transaction;
                 pitzi = fnBanco.ConvertInto<PitziGarantia>(command.ExecuteReader()).FirstOrDefault();
             }
 
@@ -430,7 +423,7 @@ namespace wsCaixa.Banco
         /// Inner joins mean a sale without a matching customer, payment plan or seller user returns
         /// null.
         /// </summary>
-        public static PitziOrderCreate PegarDados(SqlConnection connection, long idPedido, string stSerial, int numItem)
+        public static PitziOrderCreate PegarDados(SqlConnection connection, long idPedido, string stSerial, int numItem, SqlTransaction transaction = null)
         {
             using (SqlCommand command = new SqlCommand(
                                             @"select 
@@ -491,7 +484,7 @@ namespace wsCaixa.Banco
                 command.Parameters.AddWithValue("tbPedidoVenda_id", idPedido);
                 command.Parameters.AddWithValue("tbEstoqueSeriais_Serial", stSerial);
                 command.Parameters.AddWithValue("Item", numItem);
-                command.Transaction = tranAtual;
+                command.Transaction = transaction;
                 return fnBanco.ConvertInto<PitziOrderCreate>(command.ExecuteReader()).FirstOrDefault();
             }
         }
