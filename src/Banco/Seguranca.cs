@@ -254,7 +254,8 @@ namespace wsCaixa.Banco
 
             var dtLog = fnBanco.execute(string.Format(@"select count(*)
                                         from [LogProjetos].[tbLogAcessos] log 
-                                        where log.[IdentificacaoEmpresa] = '{1}' and log.[Login] = '{0}' and log.[ResultadoAutenticacao] = 'SENHA INVÁLIDA'", stLogin.Replace("'", "''"), stEmpresa.Replace("'", "''")), "PAINEL_ELNELOR");
+                                        where log.[IdentificacaoEmpresa] = '{1}' and log.[Login] = '{0}' and log.[ResultadoAutenticacao] = 'SENHA INVÁLIDA'
+                                        and not exists (select 1 from [LogProjetos].[tbLogAcessos] s where s.[IdentificacaoEmpresa] = log.[IdentificacaoEmpresa] and s.[Login] = log.[Login] and s.[ResultadoAutenticacao] = 'SUCESSO' and s.[DataHora] > log.[DataHora])", stLogin.Replace("'", "''"), stEmpresa.Replace("'", "''")), "PAINEL_ELNELOR");
             if (dtLog == null || dtLog.Rows.Count == 0)
             {
                 return false;

@@ -86,6 +86,18 @@ public class ValidaAcessoBrisaNiaIPMaquinaTests
     }
 
     [Fact]
+    public void OnlyWrongPasswordsSinceTheLastSuccessBlock()
+    {
+        const string falhas = "insert into logprojetos.tblogacessos (identificacaoempresa, login, resultadoautenticacao, datahora) select 'DEMO', 'ana.dup', 'SENHA INVÁLIDA', localtimestamp - $1 from generate_series(1, 10)";
+        Banco.Scalar("PAINEL_ELNELOR", falhas, TimeSpan.FromHours(2));
+        Banco.Scalar("PAINEL_ELNELOR", "insert into logprojetos.tblogacessos (identificacaoempresa, login, resultadoautenticacao, datahora) values ('DEMO', 'ana.dup', 'SUCESSO', localtimestamp - interval '1 hour')");
+        Assert.Equal("Concluido", Logar("Senha", "ana.dup", "a1", "DEMO", "localhost").Value("Processo"));
+
+        Banco.Scalar("PAINEL_ELNELOR", falhas, TimeSpan.Zero);
+        Assert.Equal("Usuário bloqueado após diversas tentativas de acesso com a senha incorreta!", Logar("Senha", "ana.dup", "a1", "DEMO", "localhost").Value("Mensagem"));
+    }
+
+    [Fact]
     public void WrongDomainIsNotLogged()
     {
         var result = Logar("Senha", "semlog", "x", "TIMLOJA", "outra.brisania.local");
