@@ -185,9 +185,10 @@ namespace wsCaixa.Banco
                 var result = streamReaderJson.ReadToEnd();
                 try
                 {
-                     // The deserialized response is not checked, so a partner-side code or message
-                     // does not change the returned text.
+                     // A non-zero code in the body is a partner-side failure, and its message is returned.
                      DadosRetorno = Newtonsoft.Json.JsonConvert.DeserializeObject<Generali.RetornoJsonVoucher>(result.ToString());
+                     if (int.TryParse(DadosRetorno?.code, out int code) && code != 0)
+                         stMsg = DadosRetorno.message;
                 }
                 catch (Exception ex)
                 {
@@ -261,6 +262,8 @@ namespace wsCaixa.Banco
                 try
                 {
                     DadosRetorno = Newtonsoft.Json.JsonConvert.DeserializeObject<Generali.RetornoJsonVoucher>(result.ToString());
+                    if (int.TryParse(DadosRetorno?.code, out int code) && code != 0)
+                        stMsg = DadosRetorno.message;
                 }
                 catch (Exception ex)
                 {
