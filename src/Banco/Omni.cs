@@ -429,8 +429,8 @@ namespace wsCaixa.Banco
                     }
                     catch (Exception ex)
                     {
-                        // If the carrier notice fails, the deleted flag is never committed, yet
-                        // sucesso can still end up true.
+                        // If the carrier notice fails, the deleted flag is never committed and the
+                        // response fails with this message.
                         response.mensagem = "Erro ao atualizar status pagamento na Tim";
                     }
                     // A non-empty cancel message replaces the carrier error message with the
@@ -439,7 +439,7 @@ namespace wsCaixa.Banco
                     {
                         throw new Exception(strMsg);
                     }
-                    response.sucesso = true;
+                    response.sucesso = response.mensagem == string.Empty;
                 }
             }
             catch (Exception ex)
