@@ -826,9 +826,10 @@ namespace wsCaixa.Banco
                         cmdFinanceiro.Connection = conn;
                         cmdFinanceiro.Transaction = trans;
                         cmdFinanceiro.CommandType = CommandType.Text;
-                        // LIKE with a trailing % matches every document that starts with 'PV' plus
-                        // the order number.
-                        cmdFinanceiro.CommandText = String.Format(@"Delete from tbFINContasReceber where tbCaixaMovimento_Documento like 'PV'+ (Select tbPedidoVenda_Pedido from tbPedidoVenda where tbPedidoVenda_id = {0} )+'%'", idPedido);
+                        // Matches the documents 'PV' plus the order number, alone or followed by a
+                        // non-digit (the '-' appended to the document stands for its end), so a longer
+                        // order number that starts with this one is not matched.
+                        cmdFinanceiro.CommandText = String.Format(@"Delete from tbFINContasReceber where tbCaixaMovimento_Documento + '-' like 'PV'+ (Select tbPedidoVenda_Pedido from tbPedidoVenda where tbPedidoVenda_id = {0} )+'[^0-9]%'", idPedido);
                         cmdFinanceiro.ExecuteNonQuery();
                     }
                     #endregion
