@@ -394,14 +394,16 @@ namespace wsCaixa.Banco
             DataSet ds = new DataSet();
             string stSQL = $@"declare @Retorno table (DataBaseName varchar(500), Servidor varchar(50), [User] varchar(50), Senha varchar(50))
                                insert into @Retorno (DataBaseName, Servidor, [User], Senha)
-                               select 'DTS_QA_TIM','203.0.113.140','web_brisania','<DB_PASSWORD>'
+                               select 'DTS_QA_TIM','203.0.113.140',@User,@Senha
                                union
-                               select 'DTS39_TIM_GALBETIA_RN_QA','203.0.113.140','web_brisania','<DB_PASSWORD>'
+                               select 'DTS39_TIM_GALBETIA_RN_QA','203.0.113.140',@User,@Senha
 
                                select * from @Retorno";
 
             using (SqlDataAdapter fill = new SqlDataAdapter(stSQL, ConfigurationManager.ConnectionStrings["ConnectionStringScripts"].ConnectionString.ToString()))
             {
+                fill.SelectCommand.Parameters.AddWithValue("@User", ConfigurationManager.AppSettings["DTS-User"]);
+                fill.SelectCommand.Parameters.AddWithValue("@Senha", ConfigurationManager.AppSettings["DTS-Senha"]);
                 fill.Fill(ds);
             }
 
